@@ -63,6 +63,8 @@ namespace Tests
                 RedirectStandardOutput = true,
                 StandardOutputEncoding = Encoding.UTF8
             };
+            // Mono writes TCPServer's Japanese messages as UTF-8 only under a UTF-8 locale.
+            info.EnvironmentVariables["LANG"] = "C.UTF-8";
             if (exe == "PortChecker.exe")
                 info.EnvironmentVariables["http_proxy"] = "http://127.0.0.1:" + servicePort;
             var process = Process.Start(info);
