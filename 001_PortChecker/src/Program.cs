@@ -74,7 +74,6 @@ namespace PortChecker
                 wc.Encoding = Encoding.UTF8;
                 string htmlCode = wc.DownloadString("http://portcheck.example/test.php?port="+port);
                 Console.WriteLine(htmlCode);
-                wc.Dispose();
                 // The verdict is just a substring match on the service's response text, so any
                 // page containing "opened" counts as reachable.
                 var result = htmlCode.Contains("opened");
